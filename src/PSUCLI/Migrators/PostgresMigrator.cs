@@ -1,0 +1,47 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.Extensions.DependencyInjection;
+using PowerShellUniversal.PostgreSQL;
+
+namespace PSUCLI.Migrators
+{
+    public class PostgresMigrator
+    {
+        public static async Task Migrate(string targetVersion, string connectionString)
+        {
+            var context = new PsuDbContext(connectionString);
+
+            IEnumerable<string> migrations = context.Database.GetMigrations().Select(m => m.Split('_')[m.Split('_').Length - 1]);
+
+            if (targetVersion == "Latest")
+            {
+                await context.Database.MigrateAsync();
+            }
+            else
+            {
+                string targetMigration = migrations.FirstOrDefault(m => m == targetVersion);
+
+                if (targetVersion == "5.0")
+                {
+                    targetMigration = "DataProtection";
+                }
+
+                if (targetMigration is null)
+                {
+                    throw new Exception($"Migration {targetVersion} not found.");
+                }
+
+                string targetName = context.Database.GetMigrations().FirstOrDefault(m => m.EndsWith(targetMigration));
+
+                context.GetInfrastructure<IServiceProvider>().GetRequiredService<IMigrator>().Migrate(targetName);
+            }
+
+
+        }
+    }
+}
