@@ -39,7 +39,7 @@ internal static class DependencyInjectionMiddleware
             try
             {
                 // Add service provider as an injectable services
-                context.BindingContext.AddService(_ => serviceProvider);
+                context.BindingContext.AddService<IServiceProvider>(_ => serviceProvider);
 
                 // Add injectable services
                 foreach (var serviceType in serviceTypes)

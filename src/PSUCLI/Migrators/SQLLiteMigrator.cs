@@ -8,7 +8,6 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Migrations.Design;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Features;
 using PowerShellUniversal.Extensibility;
 using PowerShellUniversal.SQLite;
 using UniversalAutomation;

@@ -1,0 +1,9 @@
+namespace System.CommandLine
+{
+    /// <summary>
+    /// Marks a class whose properties are bound from a command's parsed options.
+    /// </summary>
+    public interface ICommandOptions
+    {
+    }
+}
