@@ -21,7 +21,7 @@ namespace PowerShellUniversal.Migrations
         {
             Table(migrationBuilder, "Identity", Column<string>("Name"), Column<string>("RoleName"), Column<bool>("LocalAccount"), Column<string>("CredentialVault"), Column<DateTime>("PasswordLastSet"));
             Table(migrationBuilder, "Computer", Column<string>("Name"));
-            Table(migrationBuilder, "AppToken", Reference("CreatedById", "Identity"), Reference("IdentityId", "Identity"));
+            Table(migrationBuilder, "AppToken", Reference("IdentityId", "Identity"), Reference("CreatedById", "Identity"));
             Table(migrationBuilder, "GitStatus");
             Table(migrationBuilder, "GitSettings", Column<string>("Remote"), Column<string>("UserName"), Column<string>("Password"), Column<string>("Branch"));
             Table(migrationBuilder, "Licenses");
@@ -32,7 +32,7 @@ namespace PowerShellUniversal.Migrations
             Table(migrationBuilder, "HealthChecks");
             Table(migrationBuilder, "VariableValues");
             Table(migrationBuilder, "Settings");
-            Table(migrationBuilder, "Job", Reference("AppTokenId", "AppToken"), Reference("ComputerId", "Computer"), Reference("IdentityId", "Identity"), Reference("ParentJobId", "Job"));
+            Table(migrationBuilder, "Job", Reference("IdentityId", "Identity"), Reference("ComputerId", "Computer"), Reference("AppTokenId", "AppToken"), Reference("ParentJobId", "Job"));
             foreach (var table in new[] { "JobFeedback", "JobOutput", "JobPipelineOutput", "JobParameter" })
             {
                 Table(migrationBuilder, table, Reference("JobId", "Job"));

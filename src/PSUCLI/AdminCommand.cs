@@ -31,7 +31,7 @@ namespace PSUCLI
             var databaseType = new Option<string>(new string[] { "--database-type", "-dt" }, () => "sqlite", "The type of database to interact with.");
 
             var password = new Option<string>(new string[] { "--password", "-pw" }, "The password to use for encryption.");
-            // The key size defaults to 128. It is passed to CreateKey as a byte count.
+            // The key size in bits defaults to 128 (AES-128).
             var keySize = new Option<int>(new string[] { "--key-size", "-ks" }, () => 128, "The size of the encryption key.");
             
             var reset = new Command<AdminOptions, AdminResetHandler>("reset", "Resets the admin user account password to 'admin'.");
@@ -126,7 +126,7 @@ namespace PSUCLI
                 adminPassword = new SecretVariable()
                 {
                     Name = "PSUIdentity_admin",
-                    Value = EncryptString("admin", options),
+                    Value = EncryptString(PSSerializer.Serialize("admin"), options),
                     Vault = "Database",
                 };
 
@@ -135,8 +135,6 @@ namespace PSUCLI
             else
             {
                 Console.WriteLine("Updating admin password and setting to 'admin'.");
-                // An existing secret encrypts the PSSerializer form of "admin", so the created and
-                // the updated values differ in content.
                 adminPassword.Value = EncryptString(PSSerializer.Serialize("admin"), options);
                 database.SecretVariables.Update(adminPassword);
             }
@@ -163,9 +161,8 @@ namespace PSUCLI
             }
             else if(options.Password is not null)
             {
-                // With the default KeySize of 128, this asks PBKDF2 for 128 bytes, which AES
-                // rejects. A KeySize of 16, 24 or 32 is needed.
-                key = CreateKey(options.Password, options.KeySize);
+                // KeySize is in bits; AES takes 128, 192 or 256.
+                key = CreateKey(options.Password, options.KeySize / 8);
             }
             else
             {

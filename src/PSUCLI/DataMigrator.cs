@@ -241,8 +241,7 @@ public class DataMigrator
                     var output = source.JobOutput.Where(m => m.Job.Id == itemId).ToArray();
                     if (output.Length > 0)
                     {
-                        // job.Id is still zero here because the job has not been saved yet.
-                        _logger.LogInformation($"[{sw.Elapsed}] Moving {output.Length} job output for job {job.Id}.");
+                        _logger.LogInformation($"[{sw.Elapsed}] Moving {output.Length} job output for job {itemId}.");
                     }
 
                     foreach (var item in output)
@@ -275,9 +274,8 @@ public class DataMigrator
                     await target.SaveChangesAsync();
                 }
             }
-            // Counts pages, not rows, so the last page can report more than the total, for example
-            // 20 when there are 13 jobs.
-            _logger.LogInformation($"[{sw.Elapsed}] Batch complete. Processed {i + 10} jobs.");
+            // The last page may be short, so the count stops at the total.
+            _logger.LogInformation($"[{sw.Elapsed}] Batch complete. Processed {Math.Min(i + 10, totalJobs)} jobs.");
         }
 
         _logger.LogInformation($"[{sw.Elapsed}] Performing cleanup.");

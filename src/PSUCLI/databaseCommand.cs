@@ -209,8 +209,8 @@ public class ConvertDatabaseHandler : ICommandOptionsHandler<ConvertDatabaseOpti
         // signature.
         await Task.CompletedTask;
 
-        // Only null is rejected here; an empty path is passed on to the converter.
-        if (options.Path == null)
+        // A null or empty path is rejected before the converter touches any file.
+        if (string.IsNullOrEmpty(options.Path))
         {
             throw new Exception("Path is required.");
         }

@@ -305,8 +305,9 @@ public class LiteDBConverter
                     
                 db.SaveChanges();
 
-                // Prints i + 10 even for the last page. With 25 jobs, the final line says 30.
-                Console.WriteLine($"[{stopwatch.Elapsed}] Batch complete. Processed {i + 10} jobs.");    
+                // The last page may be short, so the count stops at the total: with 25 jobs, the
+                // final line says 25.
+                Console.WriteLine($"[{stopwatch.Elapsed}] Batch complete. Processed {Math.Min(i + 10, jobsCount)} jobs.");    
             }
 
             // Both databases are closed before the file swap so that neither file is still open.
