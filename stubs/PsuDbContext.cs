@@ -10,10 +10,13 @@ namespace PowerShellUniversal.Extensibility
     {
         private readonly ILoggerFactory _loggerFactory;
 
-        protected PSUDataContext(ILoggerFactory loggerFactory = null)
+        protected PSUDataContext(string connectionString, ILoggerFactory loggerFactory = null)
         {
+            ConnectionString = connectionString;
             _loggerFactory = loggerFactory;
         }
+
+        protected string ConnectionString { get; }
 
         public DbSet<Identity> Identity { get; set; }
         public DbSet<AppToken> AppToken { get; set; }
@@ -53,17 +56,14 @@ namespace PowerShellUniversal.SQLite
 {
     public class PsuDbContext : Extensibility.PSUDataContext
     {
-        private readonly string _connectionString;
-
-        public PsuDbContext(string connectionString, ILoggerFactory loggerFactory = null) : base(loggerFactory)
+        public PsuDbContext(string connectionString, ILoggerFactory loggerFactory = null) : base(connectionString, loggerFactory)
         {
-            _connectionString = connectionString;
         }
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
             base.OnConfiguring(optionsBuilder);
-            optionsBuilder.UseSqlite(_connectionString);
+            optionsBuilder.UseSqlite(ConnectionString);
         }
     }
 }
@@ -72,17 +72,14 @@ namespace PowerShellUniversal.SQL
 {
     public class PsuDbContext : Extensibility.PSUDataContext
     {
-        private readonly string _connectionString;
-
-        public PsuDbContext(string connectionString, ILoggerFactory loggerFactory = null) : base(loggerFactory)
+        public PsuDbContext(string connectionString, ILoggerFactory loggerFactory = null) : base(connectionString, loggerFactory)
         {
-            _connectionString = connectionString;
         }
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
             base.OnConfiguring(optionsBuilder);
-            optionsBuilder.UseSqlServer(_connectionString);
+            optionsBuilder.UseSqlServer(ConnectionString);
         }
     }
 }
@@ -91,17 +88,14 @@ namespace PowerShellUniversal.PostgreSQL
 {
     public class PsuDbContext : Extensibility.PSUDataContext
     {
-        private readonly string _connectionString;
-
-        public PsuDbContext(string connectionString)
+        public PsuDbContext(string connectionString) : base(connectionString)
         {
-            _connectionString = connectionString;
         }
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
             base.OnConfiguring(optionsBuilder);
-            optionsBuilder.UseNpgsql(_connectionString);
+            optionsBuilder.UseNpgsql(ConnectionString);
         }
 
         // Npgsql stores DateTime as timestamp with time zone and takes only UTC values; other

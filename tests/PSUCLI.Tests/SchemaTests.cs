@@ -1,3 +1,4 @@
+using System.Data.Common;
 using Microsoft.Data.Sqlite;
 using Npgsql;
 using Xunit;
@@ -69,33 +70,25 @@ public class SchemaTests
         Assert.Contains("Database type not supported.", oracle.Output);
     }
 
-    public static List<string> SqliteColumn(string connectionString, string sql)
+    public static List<string> SqliteColumn(string connectionString, string sql) => Column(new SqliteConnection(connectionString), sql);
+
+    public static List<string> PostgresColumn(string connectionString, string sql) => Column(new NpgsqlConnection(connectionString), sql);
+
+    static List<string> Column(DbConnection connection, string sql)
     {
-        using var connection = new SqliteConnection(connectionString);
-        connection.Open();
-        using var command = new SqliteCommand(sql, connection);
-        using var reader = command.ExecuteReader();
-        var values = new List<string>();
-        while (reader.Read())
+        using (connection)
         {
-            values.Add(reader.GetString(0));
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = sql;
+            using var reader = command.ExecuteReader();
+            var values = new List<string>();
+            while (reader.Read())
+            {
+                values.Add(reader.GetString(0));
+            }
+
+            return values;
         }
-
-        return values;
-    }
-
-    public static List<string> PostgresColumn(string connectionString, string sql)
-    {
-        using var connection = new NpgsqlConnection(connectionString);
-        connection.Open();
-        using var command = new NpgsqlCommand(sql, connection);
-        using var reader = command.ExecuteReader();
-        var values = new List<string>();
-        while (reader.Read())
-        {
-            values.Add(reader.GetString(0));
-        }
-
-        return values;
     }
 }
