@@ -10,13 +10,6 @@ namespace PowerShellUniversal.Migrations
 {
     public abstract class Schema40 : Migration
     {
-        private static readonly string[] Tables =
-        {
-            "Identity", "Computer", "AppToken", "GitStatus", "GitSettings", "Licenses", "SecretVariables", "TerminalInstance",
-            "TerminalHistory", "Notification", "HealthChecks", "VariableValues", "Settings", "Job", "JobFeedback", "JobOutput",
-            "JobPipelineOutput", "JobParameter"
-        };
-
         protected override void Up(MigrationBuilder migrationBuilder)
         {
             Table(migrationBuilder, "Identity", Column<string>("Name"), Column<string>("RoleName"), Column<bool>("LocalAccount"), Column<string>("CredentialVault"), Column<DateTime>("PasswordLastSet"));
@@ -41,9 +34,12 @@ namespace PowerShellUniversal.Migrations
 
         protected override void Down(MigrationBuilder migrationBuilder)
         {
-            foreach (var table in Tables.Reverse())
+            // Drops what Up creates, in reverse order so that references go first.
+            var up = new MigrationBuilder(migrationBuilder.ActiveProvider);
+            Up(up);
+            foreach (var table in up.Operations.OfType<CreateTableOperation>().Reverse())
             {
-                migrationBuilder.DropTable(table);
+                migrationBuilder.DropTable(table.Name);
             }
         }
 
