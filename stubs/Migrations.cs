@@ -43,7 +43,7 @@ namespace PowerShellUniversal.Migrations
             }
         }
 
-        private static (string Name, Type Type, bool Nullable, string Principal) Column<T>(string name)
+        internal static (string Name, Type Type, bool Nullable, string Principal) Column<T>(string name)
             => (name, typeof(T), !typeof(T).IsValueType, null);
 
         private static (string Name, Type Type, bool Nullable, string Principal) Reference(string name, string principal)
@@ -91,7 +91,7 @@ namespace PowerShellUniversal.Migrations
     {
         protected override void Up(MigrationBuilder migrationBuilder)
         {
-            Schema40.Table(migrationBuilder, "DataProtectionKeys", ("FriendlyName", typeof(string), true, null), ("Xml", typeof(string), true, null));
+            Schema40.Table(migrationBuilder, "DataProtectionKeys", Schema40.Column<string>("FriendlyName"), Schema40.Column<string>("Xml"));
         }
 
         protected override void Down(MigrationBuilder migrationBuilder)
