@@ -122,11 +122,10 @@ public class LiteDBConverter
             {
                 var item = terminalHistories[i];
 
-                // The instance is matched by its Terminal value. If several instances share that
-                // value, the first match is used.
+                // The instance is matched by its Id, which the copy keeps.
                 if (item.TerminalInstance is not null)
                 {
-                    item.TerminalInstance = db.TerminalInstance.FirstOrDefault(i => i.Terminal == item.TerminalInstance.Terminal);
+                    item.TerminalInstance = db.TerminalInstance.FirstOrDefault(i => i.Id == item.TerminalInstance.Id);
                 }
                 db.TerminalHistory.Add(item);
             }
@@ -230,7 +229,7 @@ public class LiteDBConverter
 
                         // Get the children
 
-                        var children = liteDb.Jobs.Where(m => m.ParentJob.Id == itemId).ToArray();
+                        var children = liteDb.Jobs.Include(m => m.Identity).Include(m => m.Computer).Where(m => m.ParentJob.Id == itemId).ToArray();
 
                         for (var childid = 0; childid < children.Length; childid++)
                         {
@@ -257,19 +256,19 @@ public class LiteDBConverter
                         }
 
 
-                        // Feedback, output, pipeline output and parameters are all re-pointed at
-                        // the tracked parent. Only top-level jobs get this step, so rows that
-                        // belong to child jobs are not copied.
-                        var feedback = liteDb.JobFeedback.Where(m => m.Job.Id == itemId).ToArray();
+                        // Feedback, output, pipeline output and parameters of the job and of its
+                        // children are each re-pointed at the tracked job that they belong to.
+                        var owners = children.Append(item).ToDictionary(m => m.Id);
+                        var feedback = owners.Keys.SelectMany(id => liteDb.JobFeedback.Where(m => m.Job.Id == id)).ToArray();
 
                         for (var fid = 0; fid < feedback.Length; fid++)
                         {
                             var f = feedback[fid];
-                            f.Job = item;
+                            f.Job = owners[f.Job.Id];
                             db.JobFeedback.Add(f);
                         }
 
-                        var jobOutput = allJobOutput.Where(m => m.Job?.Id == item.Id).ToArray();
+                        var jobOutput = allJobOutput.Where(m => m.Job is not null && owners.ContainsKey(m.Job.Id)).ToArray();
 
                         if (jobOutput.Length > 0)
                         {
@@ -279,25 +278,25 @@ public class LiteDBConverter
                         for (var outputid = 0; outputid < jobOutput.Length; outputid++)
                         {
                             var output = jobOutput[outputid];
-                            output.Job = item;
+                            output.Job = owners[output.Job.Id];
                             db.JobOutput.Add(output);
                         }
 
-                        var pipelineOutput = liteDb.JobPipelineOutput.Where(m => m.Job.Id == itemId).ToArray();
+                        var pipelineOutput = owners.Keys.SelectMany(id => liteDb.JobPipelineOutput.Where(m => m.Job.Id == id)).ToArray();
 
                         for (var outputid = 0; outputid < pipelineOutput.Length; outputid++)
                         {
                             var output = pipelineOutput[outputid];
-                            output.Job = item;
+                            output.Job = owners[output.Job.Id];
                             db.JobPipelineOutput.Add(output);
                         }
 
-                        var jobParameter = liteDb.JobParameters.Where(m => m.Job.Id == itemId).ToArray();
+                        var jobParameter = owners.Keys.SelectMany(id => liteDb.JobParameters.Where(m => m.Job.Id == id)).ToArray();
 
                         for (var outputid = 0; outputid < jobParameter.Length; outputid++)
                         {
                             var parameter = jobParameter[outputid];
-                            parameter.Job = item;
+                            parameter.Job = owners[parameter.Job.Id];
                             db.JobParameter.Add(parameter);
                         }
                     }
@@ -317,9 +316,10 @@ public class LiteDBConverter
             db.Dispose();
             System.Threading.Thread.Sleep(1000);
             System.IO.File.Delete(path);
-            // Replaces the original file in place with the converted SQLite file. The temp file is
-            // left behind.
+            // Replaces the original file in place with the converted SQLite file, then removes the
+            // temp file.
             System.IO.File.Copy(sqlitePath, path);
+            System.IO.File.Delete(sqlitePath);
             Console.WriteLine($"[{stopwatch.Elapsed}] Conversion complete.");
         }
     }

@@ -18,7 +18,7 @@ public class ConvertTests
         var result = Cli.Run("db", "convert", "-p", path);
         Assert.Equal(0, result.ExitCode);
         Assert.Contains("Moving 13 jobs.", result.Output);
-        Assert.Contains("Moving 2 job output for job 1.", result.Output);
+        Assert.Contains("Moving 3 job output for job 1.", result.Output);
         Assert.Contains("Batch complete. Processed 13 jobs.", result.Output);
         Assert.Equal(original, File.ReadAllBytes(Path.Combine(folder, "data.bak")));
 
@@ -29,11 +29,15 @@ public class ConvertTests
         Assert.Equal(13, db.Job.Count());
         var parent = db.Job.Include(m => m.Identity).Include(m => m.Computer).Single(m => m.Id == 1);
         Assert.Equal(("alice", "host1"), (parent.Identity.Name, parent.Computer.Name));
-        Assert.Equal(1, db.Job.Where(m => m.Id == 2).Select(m => m.ParentJob.Id).Single());
-        Assert.Equal(2, db.JobOutput.Count(m => m.Job.Id == 1));
-        Assert.Equal(1, db.JobFeedback.Count(m => m.Job.Id == 1));
-        Assert.Equal(1, db.JobPipelineOutput.Count(m => m.Job.Id == 1));
-        Assert.Equal(1, db.JobParameter.Count(m => m.Job.Id == 1));
+        var child = db.Job.Include(m => m.Identity).Include(m => m.Computer).Include(m => m.ParentJob).Single(m => m.Id == 2);
+        Assert.Equal((1L, "bob", "host1"), (child.ParentJob.Id, child.Identity.Name, child.Computer.Name));
+        foreach (var (job, outputs) in new[] { (1L, 2), (2L, 1) })
+        {
+            Assert.Equal(outputs, db.JobOutput.Count(m => m.Job.Id == job));
+            Assert.Equal(1, db.JobFeedback.Count(m => m.Job.Id == job));
+            Assert.Equal(1, db.JobPipelineOutput.Count(m => m.Job.Id == job));
+            Assert.Equal(1, db.JobParameter.Count(m => m.Job.Id == job));
+        }
         Assert.Equal("pwsh", db.TerminalHistory.Select(m => m.TerminalInstance.Terminal).Single());
         Assert.Equal("alice", db.Notification.Select(m => m.Identity.Name).Single());
         Assert.Equal((1, 1), (db.SecretVariables.Count(), db.GitSettings.Count()));
@@ -51,8 +55,8 @@ public class ConvertTests
 
     /// <summary>
     /// Two identities, an app token, a computer, a parent job with a child, eleven more jobs, the
-    /// parent's output, feedback, pipeline output and parameters, a terminal with history, a
-    /// notification, a secret and git settings.
+    /// parent's and the child's output, feedback, pipeline output and parameters, a terminal with
+    /// history, a notification, a secret and git settings.
     /// </summary>
     static void MakeLiteDBFile(string path)
     {
@@ -67,12 +71,13 @@ public class ConvertTests
         var jobs = db.GetCollection<Job>("Jobs");
         var parent = new Job { Identity = alice, Computer = computer, AppToken = token };
         jobs.Insert(parent);
-        jobs.Insert(new Job { Identity = bob, Computer = computer, AppToken = token, ParentJob = parent });
+        var child = new Job { Identity = bob, Computer = computer, AppToken = token, ParentJob = parent };
+        jobs.Insert(child);
         jobs.Insert(Enumerable.Range(0, 11).Select(_ => new Job { Identity = alice }));
-        db.GetCollection<JobOutput>("JobOutput").Insert(new[] { new JobOutput { Job = parent }, new JobOutput { Job = parent } });
-        db.GetCollection<JobFeedback>("JobFeedback").Insert(new JobFeedback { Job = parent });
-        db.GetCollection<JobPipelineOutput>("JobPipelineOutput").Insert(new JobPipelineOutput { Job = parent });
-        db.GetCollection<JobParameter>("JobParameters").Insert(new JobParameter { Job = parent });
+        db.GetCollection<JobOutput>("JobOutput").Insert(new[] { new JobOutput { Job = parent }, new JobOutput { Job = parent }, new JobOutput { Job = child } });
+        db.GetCollection<JobFeedback>("JobFeedback").Insert(new[] { new JobFeedback { Job = parent }, new JobFeedback { Job = child } });
+        db.GetCollection<JobPipelineOutput>("JobPipelineOutput").Insert(new[] { new JobPipelineOutput { Job = parent }, new JobPipelineOutput { Job = child } });
+        db.GetCollection<JobParameter>("JobParameters").Insert(new[] { new JobParameter { Job = parent }, new JobParameter { Job = child } });
         var instance = new TerminalInstance { Identity = bob, Terminal = "pwsh" };
         db.GetCollection<TerminalInstance>("TerminalInstances").Insert(instance);
         db.GetCollection<TerminalHistory>("TerminalHistories").Insert(new TerminalHistory { TerminalInstance = instance });
