@@ -25,7 +25,8 @@ public class DataMigrator
     public async Task Transfer(PSUDataContext source, PSUDataContext target)
     {
         var sw = Stopwatch.StartNew();
-        var appTokenMap = new Dictionary<long, long>();
+        var appTokenMap = new Dictionary<AppToken, long>();
+        var terminalInstanceMap = new Dictionary<long, TerminalInstance>();
 
         _logger.LogInformation($"[{sw.Elapsed}] Moving identities.");
         foreach (var identity in source.Identity.ToList())
@@ -52,15 +53,15 @@ public class DataMigrator
                 appToken.CreatedBy = target.Identity.FirstOrDefault(i => i.Name == appToken.CreatedBy.Name);
             }
 
-            var oldId = appToken.Id;
             appToken.Id = 0;
             target.AppToken.Add(appToken);
             // Saved one at a time so the new id is known before recording it; jobs later relink
             // tokens through this map.
             await target.SaveChangesAsync();
 
-            // Throws on a duplicate source id, which a primary key never produces.
-            appTokenMap.Add(oldId, appToken.Id);
+            // Keyed by the token itself: the source context hands each job this same object, whose
+            // Id no longer holds the source id.
+            appTokenMap.Add(appToken, appToken.Id);
         }
 
         _logger.LogInformation($"[{sw.Elapsed}] Moving git statuses.");
@@ -96,7 +97,8 @@ public class DataMigrator
         await target.SaveChangesAsync();
 
         _logger.LogInformation($"[{sw.Elapsed}] Moving terminal instances.");
-        var terminalInstances = source.TerminalInstance.Include(m => m.Identity).ToArray();
+        // Read untracked, so that the history rows below still hold the source ids.
+        var terminalInstances = source.TerminalInstance.AsNoTracking().Include(m => m.Identity).ToArray();
         for (var i = 0; i < terminalInstances.Length; i++)
         {
             var instance = terminalInstances[i];
@@ -104,6 +106,7 @@ public class DataMigrator
             if (instance.Identity is not null)
             {
                 instance.Identity = target.Identity.FirstOrDefault(i => i.Name == instance.Identity.Name);
+                terminalInstanceMap.Add(instance.Id, instance);
                 instance.Id = 0;
                 target.TerminalInstance.Add(instance);
             }
@@ -117,9 +120,8 @@ public class DataMigrator
             var history = terminalHistory[i];
             if (history.TerminalInstance is not null)
             {
-                // Matched by the Terminal field; if several target instances share it, the first
-                // one wins, and if none match the link becomes null.
-                history.TerminalInstance = target.TerminalInstance.FirstOrDefault(i => i.Terminal == history.TerminalInstance.Terminal);
+                // Matched by the source id; an instance that was not copied leaves the link null.
+                history.TerminalInstance = terminalInstanceMap.GetValueOrDefault(history.TerminalInstance.Id);
             }
 
             history.Id = 0;
@@ -191,7 +193,7 @@ public class DataMigrator
                     }
 
                     // Tokens missing from the map keep their source reference unchanged.
-                    if (job.AppToken is not null && appTokenMap.TryGetValue(job.AppToken.Id, out var tokenValue))
+                    if (job.AppToken is not null && appTokenMap.TryGetValue(job.AppToken, out var tokenValue))
                     {
                         job.AppToken = target.AppToken.FirstOrDefault(x => x.Id == tokenValue);
                     }
@@ -202,6 +204,7 @@ public class DataMigrator
                     _logger.LogInformation($"[{sw.Elapsed}] Moving job {itemId}.");
                     target.Job.Add(job);
 
+                    var owners = new Dictionary<long, Job> { [itemId] = job };
                     // Children are loaded without Include, so their navigation properties are set
                     // only if the source context already tracks those rows.
                     var childJobs = source.Job.Where(m => m.ParentJob.Id == itemId).ToArray();
@@ -218,11 +221,12 @@ public class DataMigrator
                             child.Computer = target.Computer.FirstOrDefault(x => x.Name == child.Computer.Name);
                         }
 
-                        if (child.AppToken is not null && appTokenMap.TryGetValue(child.AppToken.Id, out var value))
+                        if (child.AppToken is not null && appTokenMap.TryGetValue(child.AppToken, out var value))
                         {
                             child.AppToken = target.AppToken.FirstOrDefault(x => x.Id == value);
                         }
 
+                        owners.Add(child.Id, child);
                         child.Id = 0;
                         // Pointing at the new parent lets one save insert both with the correct
                         // key.
@@ -230,15 +234,17 @@ public class DataMigrator
                         target.Job.Add(child);
                     }
 
-                    var feedback = source.JobFeedback.Where(m => m.Job.Id == itemId).ToArray();
+                    // The rows of the job and of its children, read untracked so that each still
+                    // holds its source job id.
+                    var feedback = source.JobFeedback.AsNoTracking().Include(m => m.Job).Where(m => owners.Keys.ToArray().Contains(m.Job.Id)).ToArray();
                     foreach (var item in feedback)
                     {
                         item.Id = 0;
-                        item.Job = job;
+                        item.Job = owners[item.Job.Id];
                         target.JobFeedback.Add(item);
                     }
 
-                    var output = source.JobOutput.Where(m => m.Job.Id == itemId).ToArray();
+                    var output = source.JobOutput.AsNoTracking().Include(m => m.Job).Where(m => owners.Keys.ToArray().Contains(m.Job.Id)).ToArray();
                     if (output.Length > 0)
                     {
                         _logger.LogInformation($"[{sw.Elapsed}] Moving {output.Length} job output for job {itemId}.");
@@ -247,25 +253,25 @@ public class DataMigrator
                     foreach (var item in output)
                     {
                         item.Id = 0;
-                        item.Job = job;
+                        item.Job = owners[item.Job.Id];
                         target.JobOutput.Add(item);
                     }
 
-                    var pipeline = source.JobPipelineOutput.Where(m => m.Job.Id == itemId).ToArray();
+                    var pipeline = source.JobPipelineOutput.AsNoTracking().Include(m => m.Job).Where(m => owners.Keys.ToArray().Contains(m.Job.Id)).ToArray();
                     foreach (var item in pipeline)
                     {
                         // Pipeline output takes the job's id rather than zero; before the save
                         // that value is zero.
                         item.Id = job.Id;
-                        item.Job = job;
+                        item.Job = owners[item.Job.Id];
                         target.JobPipelineOutput.Add(item);
                     }
 
-                    var parameters = source.JobParameter.Where(m => m.Job.Id == itemId).ToArray();
+                    var parameters = source.JobParameter.AsNoTracking().Include(m => m.Job).Where(m => owners.Keys.ToArray().Contains(m.Job.Id)).ToArray();
                     foreach (var item in parameters)
                     {
                         item.Id = 0;
-                        item.Job = job;
+                        item.Job = owners[item.Job.Id];
                         target.JobParameter.Add(item);
                     }
 

@@ -110,7 +110,7 @@ public class MigrateDatabaseHandler : ICommandOptionsHandler<MigrateDatabaseOpti
         // The type is matched after lowercasing, so "SQL", "Sql" and "sql" all select the SQL
         // Server context; any other value, including "sqlserver", stops before the target context
         // is created.
-        PSUDataContext source = options.SourceDatabaseType.ToLower() switch
+        await using PSUDataContext source = options.SourceDatabaseType.ToLower() switch
         {
             "sql" => new PowerShellUniversal.SQL.PsuDbContext(options.SourceConnectionString),
             "postgresql" => new PowerShellUniversal.PostgreSQL.PsuDbContext(options.SourceConnectionString),
@@ -120,7 +120,7 @@ public class MigrateDatabaseHandler : ICommandOptionsHandler<MigrateDatabaseOpti
 
         // The target type is resolved after the source type, so a bad source type is reported
         // first even when both are wrong.
-        PSUDataContext target = options.TargetDatabaseType.ToLower() switch
+        await using PSUDataContext target = options.TargetDatabaseType.ToLower() switch
         {
             "sql" => new PowerShellUniversal.SQL.PsuDbContext(options.TargetConnectionString),
             "postgresql" => new PowerShellUniversal.PostgreSQL.PsuDbContext(options.TargetConnectionString),
@@ -139,8 +139,7 @@ public class MigrateDatabaseHandler : ICommandOptionsHandler<MigrateDatabaseOpti
             await target.Database.EnsureCreatedAsync();
         }
 
-        // The source and target contexts are never disposed here, so their connections stay open
-        // until the process ends.
+        // The transfer disposes both contexts when it ends; if it throws, they are disposed here.
         await Migrator.Transfer(source, target);
 
         return 0;

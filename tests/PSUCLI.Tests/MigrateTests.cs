@@ -15,7 +15,7 @@ public class MigrateTests
 
         var result = Cli.Run("db", "migrate", "-scn", source, "-tcn", target, "-cd");
         Assert.Equal(0, result.ExitCode);
-        Assert.Contains("Moving 2 job output for job 21.", result.Output);
+        Assert.Contains("Moving 3 job output for job 21.", result.Output);
         Assert.Contains("Batch complete. Processed 2 jobs.", result.Output);
 
         AssertCopied(new PowerShellUniversal.SQLite.PsuDbContext(target));
@@ -41,7 +41,9 @@ public class MigrateTests
 
     /// <summary>
     /// A SQLite database made by "db schema" with rows in every set; the source ids differ from
-    /// the ones that a new target gives, so a link that kept a source id would show.
+    /// the ones that a new target gives, so a link that kept a source id would show, and the jobs'
+    /// token has the source id that the target gives the other token. Two instances of one
+    /// terminal each have a history row.
     /// </summary>
     static string NewSource()
     {
@@ -51,15 +53,17 @@ public class MigrateTests
         using var db = new PowerShellUniversal.SQLite.PsuDbContext(connectionString);
         var alice = new Identity { Id = 5, Name = "alice", PasswordLastSet = new DateTime(2024, 1, 2) };
         var bob = new Identity { Id = 7, Name = "bob" };
-        var token = new AppToken { Id = 9, Identity = bob, CreatedBy = alice };
+        var token = new AppToken { Id = 3, Identity = bob, CreatedBy = alice };
         var computer = new Computer { Id = 4, Name = "host1" };
         var parent = new Job { Id = 21, Identity = alice, Computer = computer, AppToken = token };
+        var child = new Job { Id = 22, Identity = bob, Computer = computer, AppToken = token, ParentJob = parent };
         var instance = new TerminalInstance { Id = 6, Identity = bob, Terminal = "pwsh" };
-        db.AddRange(alice, bob, token, computer, parent, instance,
-            new Job { Id = 22, Identity = bob, Computer = computer, AppToken = token, ParentJob = parent },
+        var other = new TerminalInstance { Id = 8, Identity = alice, Terminal = "pwsh" };
+        db.AddRange(alice, bob, new AppToken { Id = 2, Identity = alice, CreatedBy = alice }, token, computer, parent, child, instance, other,
             new JobFeedback { Job = parent }, new JobOutput { Job = parent }, new JobOutput { Job = parent },
             new JobPipelineOutput { Job = parent }, new JobParameter { Job = parent },
-            new TerminalHistory { TerminalInstance = instance }, new Notification { Identity = alice },
+            new JobFeedback { Job = child }, new JobOutput { Job = child }, new JobPipelineOutput { Job = child }, new JobParameter { Job = child },
+            new TerminalHistory { TerminalInstance = instance }, new TerminalHistory { TerminalInstance = other }, new Notification { Identity = alice },
             new SecretVariable { Name = "secret", Value = "v" }, new GitSettings { Remote = "r", Branch = "main" },
             new GitStatus(), new License(), new HealthCheck(), new VariableValue());
         db.SaveChanges();
@@ -75,7 +79,7 @@ public class MigrateTests
                 target.HealthChecks.Count(), target.VariableValues.Count() }, count => Assert.Equal(1, count));
             Assert.Equal(1, target.Notification.Count(m => m.Identity.Name == "alice"));
 
-            var token = target.AppToken.Include(m => m.Identity).Include(m => m.CreatedBy).Single();
+            var token = target.AppToken.Include(m => m.Identity).Include(m => m.CreatedBy).Single(m => m.Identity.Name == "bob");
             Assert.Equal(("bob", "alice"), (token.Identity.Name, token.CreatedBy.Name));
 
             var parent = target.Job.Include(m => m.Identity).Include(m => m.Computer).Include(m => m.AppToken).Single(m => m.ParentJob == null);
@@ -83,12 +87,16 @@ public class MigrateTests
             var child = target.Job.Include(m => m.ParentJob).Include(m => m.Identity).Single(m => m.ParentJob != null);
             Assert.Equal((parent.Id, "bob"), (child.ParentJob.Id, child.Identity.Name));
 
-            Assert.Equal(2, target.JobOutput.Count(m => m.Job.Id == parent.Id));
-            Assert.Equal(1, target.JobFeedback.Count(m => m.Job.Id == parent.Id));
-            Assert.Equal(1, target.JobPipelineOutput.Count(m => m.Job.Id == parent.Id));
-            Assert.Equal(1, target.JobParameter.Count(m => m.Job.Id == parent.Id));
-            Assert.Equal("pwsh", target.TerminalHistory.Select(m => m.TerminalInstance.Terminal).Single());
-            Assert.Equal("bob", target.TerminalInstance.Select(m => m.Identity.Name).Single());
+            foreach (var (job, outputs) in new[] { (parent.Id, 2), (child.Id, 1) })
+            {
+                Assert.Equal(outputs, target.JobOutput.Count(m => m.Job.Id == job));
+                Assert.Equal(1, target.JobFeedback.Count(m => m.Job.Id == job));
+                Assert.Equal(1, target.JobPipelineOutput.Count(m => m.Job.Id == job));
+                Assert.Equal(1, target.JobParameter.Count(m => m.Job.Id == job));
+            }
+
+            Assert.Equal(new[] { "pwsh alice", "pwsh bob" },
+                target.TerminalHistory.Select(m => m.TerminalInstance.Terminal + " " + m.TerminalInstance.Identity.Name).OrderBy(m => m));
         }
     }
 }
