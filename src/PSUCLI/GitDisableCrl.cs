@@ -16,7 +16,11 @@ public class GitDisableCrl : ICommandOptionsHandler<EmptyOptions>
     {
         await Task.CompletedTask;
 
-        Environment.SetEnvironmentVariable("GIT_SSL_NO_VERIFY", "true", EnvironmentVariableTarget.Machine);
+        // Sets git's http.schannelCheckRevoke to false for every git process on the machine, which
+        // turns off the revocation check alone; the certificate itself is still verified.
+        Environment.SetEnvironmentVariable("GIT_CONFIG_COUNT", "1", EnvironmentVariableTarget.Machine);
+        Environment.SetEnvironmentVariable("GIT_CONFIG_KEY_0", "http.schannelCheckRevoke", EnvironmentVariableTarget.Machine);
+        Environment.SetEnvironmentVariable("GIT_CONFIG_VALUE_0", "false", EnvironmentVariableTarget.Machine);
         return 0;
     }
 }

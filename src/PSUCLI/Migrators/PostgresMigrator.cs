@@ -14,7 +14,7 @@ namespace PSUCLI.Migrators
     {
         public static async Task Migrate(string targetVersion, string connectionString)
         {
-            var context = new PsuDbContext(connectionString);
+            await using var context = new PsuDbContext(connectionString);
 
             IEnumerable<string> migrations = context.Database.GetMigrations().Select(m => m.Split('_')[m.Split('_').Length - 1]);
 
