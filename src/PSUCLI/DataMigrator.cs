@@ -236,7 +236,8 @@ public class DataMigrator
 
                     // The rows of the job and of its children, read untracked so that each still
                     // holds its source job id.
-                    var feedback = source.JobFeedback.AsNoTracking().Include(m => m.Job).Where(m => owners.Keys.ToArray().Contains(m.Job.Id)).ToArray();
+                    var ownerIds = owners.Keys.ToArray();
+                    var feedback = source.JobFeedback.AsNoTracking().Include(m => m.Job).Where(m => ownerIds.Contains(m.Job.Id)).ToArray();
                     foreach (var item in feedback)
                     {
                         item.Id = 0;
@@ -244,7 +245,7 @@ public class DataMigrator
                         target.JobFeedback.Add(item);
                     }
 
-                    var output = source.JobOutput.AsNoTracking().Include(m => m.Job).Where(m => owners.Keys.ToArray().Contains(m.Job.Id)).ToArray();
+                    var output = source.JobOutput.AsNoTracking().Include(m => m.Job).Where(m => ownerIds.Contains(m.Job.Id)).ToArray();
                     if (output.Length > 0)
                     {
                         _logger.LogInformation($"[{sw.Elapsed}] Moving {output.Length} job output for job {itemId}.");
@@ -257,7 +258,7 @@ public class DataMigrator
                         target.JobOutput.Add(item);
                     }
 
-                    var pipeline = source.JobPipelineOutput.AsNoTracking().Include(m => m.Job).Where(m => owners.Keys.ToArray().Contains(m.Job.Id)).ToArray();
+                    var pipeline = source.JobPipelineOutput.AsNoTracking().Include(m => m.Job).Where(m => ownerIds.Contains(m.Job.Id)).ToArray();
                     foreach (var item in pipeline)
                     {
                         // Pipeline output takes the job's id rather than zero; before the save
@@ -267,7 +268,7 @@ public class DataMigrator
                         target.JobPipelineOutput.Add(item);
                     }
 
-                    var parameters = source.JobParameter.AsNoTracking().Include(m => m.Job).Where(m => owners.Keys.ToArray().Contains(m.Job.Id)).ToArray();
+                    var parameters = source.JobParameter.AsNoTracking().Include(m => m.Job).Where(m => ownerIds.Contains(m.Job.Id)).ToArray();
                     foreach (var item in parameters)
                     {
                         item.Id = 0;
