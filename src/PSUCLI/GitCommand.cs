@@ -9,39 +9,39 @@ public class GitCommand : Command
 {
     public GitCommand() : base("git", "A command for interacting with Git repositories using PowerShell Universal tools.")
     {
-        var urlArgument = new Option<string>(new string[] { "--url", "-u" }, description: "The URL of the Git repository to clone.");
-        var pathArgument = new Option<string>(new string[] { "--path", "-p" }, description: "The path to clone the repository to.");
-        var userArgument = new Option<string>(new string[] { "--username", "-un" }, description: "The username to use when cloning the repository.");
-        var pwArgument = new Option<string>(new string[] { "--password", "-pw" }, description: "The password or app token to use when cloning the repository.");
+        var urlOption = new Option<string>(new string[] { "--url", "-u" }, description: "The URL of the Git repository to clone.");
+        var pathOption = new Option<string>(new string[] { "--path", "-p" }, description: "The path to clone the repository to.");
+        var userOption = new Option<string>(new string[] { "--username", "-un" }, description: "The username to use when cloning the repository.");
+        var passwordOption = new Option<string>(new string[] { "--password", "-pw" }, description: "The password or app token to use when cloning the repository.");
         // Branch falls back to "main" when not given.
-        var branchArgument = new Option<string>(new string[] { "--branch", "-b" }, description: "The branch to clone.", getDefaultValue: () => "main");
+        var branchOption = new Option<string>(new string[] { "--branch", "-b" }, description: "The branch to clone.", getDefaultValue: () => "main");
         var clone = new Command<GitOptions, GitCloneHandler>("clone", "Clone a Git repository.")
         {
-            urlArgument,
-            pathArgument,
-            userArgument,
-            pwArgument,
-            branchArgument
+            urlOption,
+            pathOption,
+            userOption,
+            passwordOption,
+            branchOption
         };
         AddCommand(clone);
 
         var pull = new Command<GitOptions, GitPullHandler>("pull", "Pull from a Git repository.")
         {
-            urlArgument,
-            pathArgument,
-            userArgument,
-            pwArgument,
-            branchArgument
+            urlOption,
+            pathOption,
+            userOption,
+            passwordOption,
+            branchOption
         };
         AddCommand(pull);
 
         var push = new Command<GitOptions, GitPushHandler>("push", "Push from a Git repository.")
         {
-            urlArgument,
-            pathArgument,
-            userArgument,
-            pwArgument,
-            branchArgument
+            urlOption,
+            pathOption,
+            userOption,
+            passwordOption,
+            branchOption
         };
         AddCommand(push);
 

@@ -19,10 +19,10 @@ public class DatabaseCommand : Command
             IsRequired = true
         };
 
-        var convertComand = new Command<ConvertDatabaseOptions, ConvertDatabaseHandler>("convert", "Convert a LiteDB database to SQLite.");
-        convertComand.Add(dbPathOption);
+        var convertCommand = new Command<ConvertDatabaseOptions, ConvertDatabaseHandler>("convert", "Convert a LiteDB database to SQLite.");
+        convertCommand.Add(dbPathOption);
 
-        AddCommand(convertComand);
+        AddCommand(convertCommand);
 
         var connectionStringOption = new Option<string>(new[] { "--connection-string", "-cn" }, "The database connection string.")
         {
@@ -34,12 +34,12 @@ public class DatabaseCommand : Command
         var schemaVersionOption = new Option<string>(new[] { "--schema-version", "-sv" }, () => "Latest", "The target schema version.");
         var dbTypeOption = new Option<string>(new[] { "--database-type", "-dt" }, () => "SQLite", "The type of database to interact with.");
 
-        var migrateCommand = new Command<MigrateSchemaDatabaseOptions, MigrateSchemaDatabaseHandler>("schema", "Migrate from one schema version to another");
-        migrateCommand.Add(connectionStringOption);
-        migrateCommand.Add(schemaVersionOption);
-        migrateCommand.Add(dbTypeOption);
+        var schemaCommand = new Command<MigrateSchemaDatabaseOptions, MigrateSchemaDatabaseHandler>("schema", "Migrate from one schema version to another");
+        schemaCommand.Add(connectionStringOption);
+        schemaCommand.Add(schemaVersionOption);
+        schemaCommand.Add(dbTypeOption);
 
-        AddCommand(migrateCommand);
+        AddCommand(schemaCommand);
 
         var sourceConnectionStringOption = new Option<string>(new[] { "--source-connection-string", "-scn" }, "The source database connection string.")
         {
@@ -185,7 +185,7 @@ public class MigrateSchemaDatabaseHandler : ICommandOptionsHandler<MigrateSchema
                 await PostgresMigrator.Migrate(options.SchemaVersion, options.ConnectionString);
                 break;
             case "sqlite":
-                await SQLLiteMigrator.Migrate(options.SchemaVersion, options.ConnectionString);
+                await SQLiteMigrator.Migrate(options.SchemaVersion, options.ConnectionString);
                 break;
             default:
                 throw new Exception("Database type not supported. Supported types are SQL, PostgreSQL, and SQLite.");

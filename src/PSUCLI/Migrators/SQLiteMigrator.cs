@@ -16,7 +16,7 @@ using System.Data.Common;
 
 namespace PSUCLI.Migrators
 {
-    public class SQLLiteMigrator
+    public class SQLiteMigrator
     {
         public static async Task Migrate(string targetVersion, string connectionString)
         {
