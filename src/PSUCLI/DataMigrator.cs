@@ -73,10 +73,10 @@ public class DataMigrator
         await target.SaveChangesAsync();
 
         _logger.LogInformation($"[{sw.Elapsed}] Moving git settings.");
-        foreach (var status in source.GitSettings.ToList())
+        foreach (var setting in source.GitSettings.ToList())
         {
-            status.Id = 0;
-            target.GitSettings.Add(status);
+            setting.Id = 0;
+            target.GitSettings.Add(setting);
         }
         await target.SaveChangesAsync();
 
@@ -193,21 +193,21 @@ public class DataMigrator
                     }
 
                     // Tokens missing from the map keep their source reference unchanged.
-                    if (job.AppToken is not null && appTokenMap.TryGetValue(job.AppToken, out var tokenValue))
+                    if (job.AppToken is not null && appTokenMap.TryGetValue(job.AppToken, out var tokenId))
                     {
-                        job.AppToken = target.AppToken.FirstOrDefault(x => x.Id == tokenValue);
+                        job.AppToken = target.AppToken.FirstOrDefault(x => x.Id == tokenId);
                     }
 
-                    var itemId = job.Id;
+                    var jobId = job.Id;
                     job.Id = 0;
 
-                    _logger.LogInformation($"[{sw.Elapsed}] Moving job {itemId}.");
+                    _logger.LogInformation($"[{sw.Elapsed}] Moving job {jobId}.");
                     target.Job.Add(job);
 
-                    var owners = new Dictionary<long, Job> { [itemId] = job };
+                    var owners = new Dictionary<long, Job> { [jobId] = job };
                     // Children are loaded without Include, so their navigation properties are set
                     // only if the source context already tracks those rows.
-                    var childJobs = source.Job.Where(m => m.ParentJob.Id == itemId).ToArray();
+                    var childJobs = source.Job.Where(m => m.ParentJob.Id == jobId).ToArray();
                     for (var y = 0; y < childJobs.Length; y++)
                     {
                         var child = childJobs[y];
@@ -221,9 +221,9 @@ public class DataMigrator
                             child.Computer = target.Computer.FirstOrDefault(x => x.Name == child.Computer.Name);
                         }
 
-                        if (child.AppToken is not null && appTokenMap.TryGetValue(child.AppToken, out var value))
+                        if (child.AppToken is not null && appTokenMap.TryGetValue(child.AppToken, out var childTokenId))
                         {
-                            child.AppToken = target.AppToken.FirstOrDefault(x => x.Id == value);
+                            child.AppToken = target.AppToken.FirstOrDefault(x => x.Id == childTokenId);
                         }
 
                         owners.Add(child.Id, child);
@@ -248,7 +248,7 @@ public class DataMigrator
                     var output = source.JobOutput.AsNoTracking().Include(m => m.Job).Where(m => ownerIds.Contains(m.Job.Id)).ToArray();
                     if (output.Length > 0)
                     {
-                        _logger.LogInformation($"[{sw.Elapsed}] Moving {output.Length} job output for job {itemId}.");
+                        _logger.LogInformation($"[{sw.Elapsed}] Moving {output.Length} job output for job {jobId}.");
                     }
 
                     foreach (var item in output)

@@ -73,32 +73,16 @@ namespace PSUCLI
             PowerShellUniversal.SQLite.LocalConfigurationFileDatabase.CreateInMemoryDatabase();
             _datasource = Guid.NewGuid().ToString().Replace("-", "");
 
-            var tempMigration = new PsuDbContext("Data Source=" + _datasource + ";Mode=Memory;Cache=Shared");
+            await using var tempMigration = new PsuDbContext("Data Source=" + _datasource + ";Mode=Memory;Cache=Shared");
 
-            try
-            {
-                _connection = new SqliteConnection("Data Source=" + _datasource + ";Mode=Memory;Cache=Shared");
-                _connection.Open();
-                await tempMigration.Database.EnsureCreatedAsync();
+            _connection = new SqliteConnection("Data Source=" + _datasource + ";Mode=Memory;Cache=Shared");
+            _connection.Open();
+            await tempMigration.Database.EnsureCreatedAsync();
 
-                var seedDatabase = new PsuDbContext("Data Source=" + LocalConfigurationFileDatabase.DataSource + ";Mode=Memory;Cache=Shared");
+            await using var seedDatabase = new PsuDbContext("Data Source=" + LocalConfigurationFileDatabase.DataSource + ";Mode=Memory;Cache=Shared");
 
-                try
-                {
-                    seedDatabase.Settings.Add(new Settings());
-                    await seedDatabase.SaveChangesAsync();
-                }
-                finally
-                {
-                    if (seedDatabase is not null) await seedDatabase.DisposeAsync();
-                }
-
-            }
-
-            finally
-            {
-                if (tempMigration is not null) await tempMigration.DisposeAsync();
-            }
+            seedDatabase.Settings.Add(new Settings());
+            await seedDatabase.SaveChangesAsync();
         }
     }
 }

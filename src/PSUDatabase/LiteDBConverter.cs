@@ -291,11 +291,11 @@ public class LiteDBConverter
                             db.JobPipelineOutput.Add(output);
                         }
 
-                        var jobParameter = owners.Keys.SelectMany(id => liteDb.JobParameters.Where(m => m.Job.Id == id)).ToArray();
+                        var jobParameters = owners.Keys.SelectMany(id => liteDb.JobParameters.Where(m => m.Job.Id == id)).ToArray();
 
-                        for (var outputid = 0; outputid < jobParameter.Length; outputid++)
+                        for (var parameterid = 0; parameterid < jobParameters.Length; parameterid++)
                         {
-                            var parameter = jobParameter[outputid];
+                            var parameter = jobParameters[parameterid];
                             parameter.Job = owners[parameter.Job.Id];
                             db.JobParameter.Add(parameter);
                         }
