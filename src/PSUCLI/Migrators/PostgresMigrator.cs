@@ -16,7 +16,7 @@ namespace PSUCLI.Migrators
         {
             await using var context = new PsuDbContext(connectionString);
 
-            IEnumerable<string> migrations = context.Database.GetMigrations().Select(m => m.Split('_')[m.Split('_').Length - 1]);
+            IEnumerable<string> migrations = context.Database.GetMigrations().Select(m => m.Split('_').Last());
 
             if (targetVersion == "Latest")
             {
