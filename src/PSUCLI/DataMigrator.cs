@@ -25,7 +25,6 @@ public class DataMigrator
     public async Task Transfer(PSUDataContext source, PSUDataContext target)
     {
         var sw = Stopwatch.StartNew();
-        var appTokenMap = new Dictionary<AppToken, long>();
         var terminalInstanceMap = new Dictionary<long, TerminalInstance>();
 
         _logger.LogInformation($"[{sw.Elapsed}] Moving identities.");
@@ -55,13 +54,7 @@ public class DataMigrator
 
             appToken.Id = 0;
             target.AppToken.Add(appToken);
-            // Saved one at a time so the new id is known before recording it; jobs later relink
-            // tokens through this map.
             await target.SaveChangesAsync();
-
-            // Keyed by the token itself: the source context hands each job this same object, whose
-            // Id no longer holds the source id.
-            appTokenMap.Add(appToken, appToken.Id);
         }
 
         _logger.LogInformation($"[{sw.Elapsed}] Moving git statuses.");
@@ -192,11 +185,8 @@ public class DataMigrator
                         job.Computer = target.Computer.FirstOrDefault(x => x.Name == job.Computer.Name);
                     }
 
-                    // Tokens missing from the map keep their source reference unchanged.
-                    if (job.AppToken is not null && appTokenMap.TryGetValue(job.AppToken, out var tokenId))
-                    {
-                        job.AppToken = target.AppToken.FirstOrDefault(x => x.Id == tokenId);
-                    }
+                    // The source context hands each job and child the token object that was moved
+                    // above, so their AppToken already links the target's token.
 
                     var jobId = job.Id;
                     job.Id = 0;
@@ -219,11 +209,6 @@ public class DataMigrator
                         if (child.Computer is not null)
                         {
                             child.Computer = target.Computer.FirstOrDefault(x => x.Name == child.Computer.Name);
-                        }
-
-                        if (child.AppToken is not null && appTokenMap.TryGetValue(child.AppToken, out var childTokenId))
-                        {
-                            child.AppToken = target.AppToken.FirstOrDefault(x => x.Id == childTokenId);
                         }
 
                         owners.Add(child.Id, child);
